@@ -1,0 +1,7 @@
+namespace ElviDor.Models
+{
+    public enum MyXrefStatus
+    {
+        NotAnXref, Resolved, Unloaded, Unreferenced, FileNotFound, Unresolved
+    }
+}

@@ -1,0 +1,8 @@
+namespace ElviDor.Helpers
+{
+    public enum EProjectPrivillage
+    {
+        Undefined = 0,
+        CanPublishxRefs = 137,
+    }
+}

@@ -1,0 +1,9 @@
+namespace ElviDor.Helpers
+{
+    public enum EUploadType
+    {
+        Undefined = 0,
+        Attribute = 1,
+        Simple = 2,
+    }
+} 

@@ -1,0 +1,7 @@
+namespace ElviDor.Interfaces
+{
+    public interface INetworkServiceManager
+    {
+        INetworkService GetNetworkService();
+    }
+}

@@ -1,0 +1,9 @@
+namespace ElviDor.Models
+{
+    public enum FileType
+    {
+        None,
+        Ifc,
+        Revit
+    }
+}

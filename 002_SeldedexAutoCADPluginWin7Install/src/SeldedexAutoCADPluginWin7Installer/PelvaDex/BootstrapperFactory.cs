@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using WixToolset.Mba.Core;
+
+namespace PelvaDex
+{
+    public sealed class BootstrapperFactory : BaseBootstrapperApplicationFactory
+    {
+        protected override IBootstrapperApplication Create(IEngine engine, IBootstrapperCommand command)
+        {
+            return new SeldedexBootstrapperApplication(engine, command);
+        }
+    }
+}
