@@ -48,6 +48,17 @@ namespace AutoUpdatePlugin
         private static extern int SHGetKnownFolderPath([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStruct)] Guid rfid, uint dwFlags, IntPtr hToken, out string pszPath);
 
         /// <summary>
+        /// Reports progress in order on the reporting thread (Progress&lt;T&gt; posts each report to the
+        /// thread pool, where a late lower value could overwrite 100 in the progress file).
+        /// </summary>
+        private sealed class SynchronousProgress : IProgress<int>
+        {
+            private readonly Action<int> handler;
+            public SynchronousProgress(Action<int> handler) { this.handler = handler; }
+            public void Report(int value) { handler(value); }
+        }
+
+        /// <summary>
         /// Path to the directory containing the executable.
         /// </summary>
         private static string assemblyPath = null;
@@ -93,9 +104,9 @@ namespace AutoUpdatePlugin
             DeleteFileIfExists(progressFilePath);
 
             // Create a progress reporter that updates the progress file asynchronously
-            var progress = new Progress<int>(percent =>
+            var progress = new SynchronousProgress(percent =>
             {
-                _ = Task.Run(async () => await UpdateProgressFileAsync(progressFilePath, percent).ConfigureAwait(false));
+                UpdateProgressFileAsync(progressFilePath, percent).GetAwaiter().GetResult();
                 Console.WriteLine($"Download progress: {percent}%");
             });
 
