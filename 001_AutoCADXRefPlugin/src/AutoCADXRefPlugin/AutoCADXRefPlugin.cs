@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Windows;
-using Autodesk.AutoCAD.Windows.Data;
 using ElviDor.Helpers;
 using ElviDor.Utility;
 using ElviDor.Managers;

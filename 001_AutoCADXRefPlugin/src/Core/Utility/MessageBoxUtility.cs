@@ -4,9 +4,9 @@ namespace ElviDor.Utility
 {
     public static class MessageBoxUtility
     {
-        public static void ShowMessage(string msg, string title)
+        public static void ShowMessage(string message, string title)
         {
-            MessageBox.Show(msg, title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }

@@ -1,7 +1,6 @@
 using ElviDor.Helpers;
 using ElviDor.Interfaces;
 using ElviDor.Managers;
-using ElviDor.Middlewares;
 using ElviDor.Models;
 using System;
 using System.Collections.Generic;

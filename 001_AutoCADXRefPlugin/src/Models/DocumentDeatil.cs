@@ -1,0 +1,7 @@
+namespace ElviDor.Models
+{
+    public class DocumentDeatil
+    {
+        public string documentId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ElviDor.Models
+{
+    public class SelectedItem
+    {
+        public int dataCenterId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ElviDor.Models
+{
+    public class SelectedNWFFileData
+    {
+        public string SourcePathUrl { get; set; }
+    }
+}

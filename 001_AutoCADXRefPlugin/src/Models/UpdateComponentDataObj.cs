@@ -1,0 +1,6 @@
+namespace ElviDor.Models
+{
+    public class UpdateComponentDataObj
+    {
+    }
+}
