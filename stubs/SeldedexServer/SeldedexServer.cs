@@ -60,7 +60,7 @@ namespace SeldedexServer
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
+                new Thread(() => Answer(context)) { IsBackground = true }.Start();
             }
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Threading;
 using AutoCADXRefPlugin;
 using ElviDor.Managers;
 using ElviDor.Services;
@@ -64,6 +66,20 @@ namespace Seldedex.Tests
         public string Open(string drawing)
         {
             return Application.DocumentManager.Open(drawing).Name;
+        }
+
+        /// <summary>Runs this thread's dispatcher, as the UI thread would, until the condition holds.</summary>
+        public static bool Pump(Func<bool> condition, int seconds = 10)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < end)
+            {
+                var frame = new DispatcherFrame();
+                Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => frame.Continue = false));
+                Dispatcher.PushFrame(frame);
+                Thread.Sleep(20);
+            }
+            return condition();
         }
 
         public void Dispose()

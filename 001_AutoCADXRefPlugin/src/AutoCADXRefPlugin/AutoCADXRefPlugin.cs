@@ -64,6 +64,7 @@ namespace AutoCADXRefPlugin
 
             // Assign the API service instance
             seldedexAPIService = new SeldedexAPIService(new NetworkServiceManager());
+            UriHelper.dCUriManager = new DCUriManager(seldedexAPIService);
 
             // Assign the custom action dispatcher service instance
             autoCADXRefWebViewCallbackService = new AutoCADXRefWebViewCallbackService(autoCADXRefFeatureService, seldedexAPIService);

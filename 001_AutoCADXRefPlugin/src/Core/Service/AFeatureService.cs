@@ -8,7 +8,7 @@ namespace ElviDor.Services
 {
     public abstract class AFeatureService : Interfaces.IFeatureService
     {
-        public event EventHandler ActiveDocumentChanged;
+        public virtual event EventHandler ActiveDocumentChanged;
 
         public virtual void OnLoginSuccess(string message)
         {

@@ -17,7 +17,7 @@ namespace AutoCADXRefPlugin
   {
     public static readonly string APPLICATION_TYPE_ID = "18";
     private string previousFile = string.Empty;
-    public event EventHandler ActiveDocumentChanged;
+    public override event EventHandler ActiveDocumentChanged;
 
     public override string ApplicationTypeId()
     {
