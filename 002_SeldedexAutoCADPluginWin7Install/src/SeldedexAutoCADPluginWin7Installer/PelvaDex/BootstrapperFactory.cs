@@ -1,6 +1,8 @@
 using System.Windows.Controls;
 using WixToolset.Mba.Core;
 
+[assembly: BootstrapperApplicationFactory(typeof(PelvaDex.BootstrapperFactory))]
+
 namespace PelvaDex
 {
     public sealed class BootstrapperFactory : BaseBootstrapperApplicationFactory
