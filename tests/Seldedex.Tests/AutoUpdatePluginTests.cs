@@ -13,7 +13,6 @@ namespace Seldedex.Tests
     /// The updater (003) as a user runs it: its Main, with HOME pointed at a temporary folder,
     /// downloading from an HTTP listener on 127.0.0.1.
     /// </summary>
-    [Collection("Process environment")]
     public class AutoUpdatePluginTests : IDisposable
     {
         private readonly string home = Path.Combine(Path.GetTempPath(), "seldedex-updater-" + Guid.NewGuid().ToString("N"));
