@@ -1,3 +1,5 @@
+// WPF's MessageBox for Mono, tests only: Mono has no PresentationFramework, so the tests build this one in its
+// place; it records each message it is asked to show and answers OK.
 using System.Collections.Generic;
 
 namespace System.Windows

@@ -125,7 +125,9 @@ namespace Seldedex.Tests
             plugin.Drawing("doors.dwg");
             plugin.Drawing("grid.dwg");
             plugin.Drawing("walls.dwg", "xref doors.dwg");
-            plugin.Open(plugin.Drawing("host.dwg", "xref walls.dwg", "overlay grid.dwg"));
+            plugin.Drawing("photo.png", "image");
+            plugin.Drawing("spec.pdf", "pdf");
+            plugin.Open(plugin.Drawing("host.dwg", "xref walls.dwg", "overlay grid.dwg", "image photo.png", "pdf spec.pdf"));
             UploadFileDetail detail = ParserHelper.ParseUploadFileData("[{\"projectId\":\"2130\",\"folderId\":\"5001\",\"poiCode\":\"P-7\",\"revision\":\"A\"}]");
 
             // As uploadAttributesData does, the upload is validated before the x-refs are managed.
@@ -133,28 +135,30 @@ namespace Seldedex.Tests
             ManageXRefViewModel first = ManageXrefs(detail);
             Assert.True(first.HasXrefUploadPrivilege);
             Assert.False(first.IsRevisionUpload);
-            Assert.Equal(new[] { "doors.dwg", "grid.dwg", "walls.dwg" }, first.XRefDataList.Where(x => x.IsChecked).Select(x => x.FileName).OrderBy(f => f));
+            string[] references = { "doors.dwg", "grid.dwg", "photo.png", "spec.pdf", "walls.dwg" };
+            Assert.Equal(references, first.XRefDataList.Where(x => x.IsChecked).Select(x => x.FileName).OrderBy(f => f));
             bool hasXrefs = false;
             List<MultipartFormData> form = first.GetRequestParamData(SeldedexManager.Instance.User.SessionId, ref hasXrefs);
             Assert.True(hasXrefs);
-            Assert.Equal("3", Field(form, "totalXrefs"));
+            Assert.Equal("5", Field(form, "totalXrefs"));
+            Assert.Equal(references, Enumerable.Range(0, 5).Select(i => Field(form, "xrefFilename" + i)).OrderBy(f => f));
             Assert.Equal("P-7", (string)JObject.Parse(Field(form, "extra"))["filesAttributeList"][0]["poiCode"]);
             Upload(form);
 
             ManageXRefViewModel second = ManageXrefs(detail);
             Assert.True(second.IsRevisionUpload);
             Assert.True(second.IsPublishAsNewRevision);
-            Assert.Equal(3, second.XRefRevisionDataList.Count(r => r.RevisionCounter == 1));
+            Assert.Equal(5, second.XRefRevisionDataList.Count(r => r.RevisionCounter == 1));
             Assert.Contains(second.XRefRevisionParentDataList, p => p.Filename == "doors.dwg" && p.ParentFilename == "host.dwg");
             form = second.GetRequestParamData(SeldedexManager.Instance.User.SessionId, ref hasXrefs);
             Assert.StartsWith("5001|", Field(form, "updateXrefParentFiles0"));
             Upload(form);
 
             ManageXRefViewModel third = ManageXrefs(detail);
-            Assert.Equal(3, third.XRefRevisionDataList.Count(r => r.RevisionCounter == 2));
+            Assert.Equal(5, third.XRefRevisionDataList.Count(r => r.RevisionCounter == 2));
             third.IsPublishAsNewRevision = false;
             form = third.GetRequestParamData(SeldedexManager.Instance.User.SessionId, ref hasXrefs);
-            Assert.Equal("3", Field(form, "totalExistingXrefs"));
+            Assert.Equal("5", Field(form, "totalExistingXrefs"));
             Assert.Null(Field(form, "totalXrefs"));
             Upload(form);
         }

@@ -380,6 +380,9 @@ namespace AutoCADXRefPlugin
           childArray[i] = new MyXrefInformation();
           childArray[i].Name = tempName;
           childArray[i].Path = refList[i].ToString();
+          childArray[i].Filename = Path.GetFileName(childArray[i].Path);
+          childArray[i].DrawingPath = doc.Name;
+          childArray[i].ParentFilename = Path.GetFileName(childArray[i].DrawingPath);
         }
         tempArray = tempArray2;
       }
