@@ -26,8 +26,7 @@ namespace Seldedex.Tests
         {
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("HOME", home);
-            int port = 20000 + new Random().Next(20000);
-            baseUrl = $"http://127.0.0.1:{port}/";
+            baseUrl = $"http://127.0.0.1:{Plugin.FreePort()}/";
             listener.Prefixes.Add(baseUrl);
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();

@@ -27,14 +27,20 @@ namespace Seldedex.Tests
         public Plugin()
         {
             Directory.CreateDirectory(Folder);
+            Server = new SeldedexServer.SeldedexServer(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+            Server.Start();
+            Callbacks = new AutoCADXRefWebViewCallbackService(FeatureService, Api);
+            ElviDor.Helpers.UriHelper.dCUriManager = new DCUriManager(Api);
+        }
+
+        /// <summary>A port on 127.0.0.1 that no one listens on now.</summary>
+        public static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Server = new SeldedexServer.SeldedexServer(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
-            Server.Start();
-            Callbacks = new AutoCADXRefWebViewCallbackService(FeatureService, Api);
-            ElviDor.Helpers.UriHelper.dCUriManager = new DCUriManager(Api);
+            return port;
         }
 
         /// <summary>What the page hands OnLoginSuccess: the user's USP and the cloud it logged into (the server stand-in).</summary>
