@@ -177,14 +177,15 @@ namespace PelvaDex
         private static void SplitCommand(string command, out string program, out string arguments)
         {
             command = (command ?? string.Empty).Trim();
-            int end = command.StartsWith("\"") ? command.IndexOf('"', 1) : command.IndexOf(' ');
+            bool quoted = command.StartsWith("\"");
+            int end = quoted ? command.IndexOf('"', 1) : command.IndexOf(' ');
             if (end < 0)
             {
                 program = command.Trim('"');
                 arguments = string.Empty;
                 return;
             }
-            program = command.Substring(command.StartsWith("\"") ? 1 : 0, command.StartsWith("\"") ? end - 1 : end);
+            program = command.Substring(quoted ? 1 : 0, quoted ? end - 1 : end);
             arguments = command.Substring(end + 1);
         }
     }
