@@ -78,6 +78,18 @@ namespace Seldedex.Tests
         }
 
         [Fact]
+        public void ClashParse_KeepsEveryItem_WhenOneLacksItsTitleOrStatus()
+        {
+            string Item(string id, string components) => "{\"customObjectInstanceId\":\"" + id + "\",\"customObjectComponents\":{" + components
+                + "\"customAttributes\":[{\"attributeName\":\"Clash Element1\",\"attributeValue\":\"11#a\"},{\"attributeName\":\"Clash Element2\",\"attributeValue\":\"12#b\"}]}}";
+            string json = "{\"data\":[" + Item("1", "\"title\":[],\"status\":[],") + "," + Item("2", "\"title\":[{\"title\":\"Beam\"}],\"status\":[{\"statusName\":\"Open\"}],") + "]}";
+
+            Assert.True(ParserHelper.ParseClashElementData(json, out List<ClashElementData> clashes));
+            Assert.Equal(new[] { "", "Beam" }, clashes.Select(c => c.Title));
+            Assert.Equal("Open", clashes[1].StatusName);
+        }
+
+        [Fact]
         public void Api_WithRefusedSession_ReportsTheRefusal()
         {
             plugin.Login("expired-session");

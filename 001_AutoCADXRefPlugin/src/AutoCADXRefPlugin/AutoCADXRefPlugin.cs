@@ -166,7 +166,7 @@ namespace AutoCADXRefPlugin
             if (qatSource != null)
             {
                 // Find the button to hide/show
-                Autodesk.Windows.RibbonItem buttonToHide = qatSource.Items.FirstOrDefault(i => i.Id.Equals(buttonId, StringComparison.OrdinalIgnoreCase));
+                Autodesk.Windows.RibbonItem buttonToHide = qatSource.Items.FirstOrDefault(i => string.Equals(i.Id, buttonId, StringComparison.OrdinalIgnoreCase));
                 if (buttonToHide != null)
                 {
                     buttonToHide.IsVisible = true;
@@ -333,7 +333,7 @@ namespace AutoCADXRefPlugin
                 try
                 {
                     // Resize the palette to the minimum width
-                    leftPanel.MinimumSize = new Size(newWidth, newHeight);
+                    leftPanel.MinimumSize = new Size(MinimumParentPaneWidth, MinimumHeight);
                     leftPanel.Size = new Size(newWidth, newHeight);
                 }
                 finally

@@ -121,12 +121,14 @@ namespace ElviDor.Services
                 if (File.Exists(autoUpdateExecutable))
                 {
                     var fileName = SeldedexManager.Instance.LatestVersionDownloadUrl.Split('/').Last();
-                    Process.Start(autoUpdateExecutable, UriHelper.GetAutoUpdate(fileName));
+                    var updater = Process.Start(autoUpdateExecutable, UriHelper.GetAutoUpdate(fileName));
                     var progress = "";
                     var previousProgress = "";
                     await Task.Delay(2000);
                     while (File.Exists(progressTxtPath))
                     {
+                        // Read once more after the updater ends, then stop: it reports no more
+                        var updaterEnded = updater.HasExited;
                         try
                         {
                             progress = File.ReadAllText(progressTxtPath);
@@ -146,6 +148,11 @@ namespace ElviDor.Services
                             File.Delete(progressTxtPath);
                             break;
                         }
+                        if (updaterEnded)
+                        {
+                            break;
+                        }
+                        await Task.Delay(500);
                     }
                 }
             }

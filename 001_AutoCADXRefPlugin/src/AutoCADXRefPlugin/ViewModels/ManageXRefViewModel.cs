@@ -80,6 +80,11 @@ namespace AutoCADXRefPlugin
                     {
                         xRefRevisionDatas = xRefs;
                     }
+                    else
+                    {
+                        // Unknown revisions: existing x-refs can't be told from new ones, so no upload is built
+                        xRefRevisionDatas = null;
+                    }
                 });
             });
             return xRefRevisionDatas;

@@ -20,7 +20,7 @@ namespace ElviDor.Utility
             TimeZoneInfo timeZoneInfo = null;
             if (timeZoneIdSplit.Length > 1)
             {
-                timeZoneIdValue = timeZoneIdSplit[1];
+                timeZoneIdValue = timeZoneIdSplit[1].Replace('_', ' ');
             }
 
             foreach (TimeZoneInfo zoneInfo in TimeZoneInfo.GetSystemTimeZones())

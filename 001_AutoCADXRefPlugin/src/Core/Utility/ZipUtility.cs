@@ -117,7 +117,7 @@ namespace ElviDor.Utility
                         foreach (string filePath in filePaths)
                         {
                             string relativePath = GetRelativePath(filePath);
-                            CreateDirectoriesInZip(zipArchive, Path.GetDirectoryName(filePath));
+                            CreateDirectoriesInZip(zipArchive, GetRelativePath(Path.GetDirectoryName(filePath)));
                             AddFileToZip(zipArchive, relativePath, filePath);
                         }
                     }

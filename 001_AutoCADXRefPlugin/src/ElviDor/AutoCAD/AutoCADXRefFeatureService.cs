@@ -222,31 +222,32 @@ namespace AutoCADXRefPlugin
                 }
                 MyXrefInformationObj.ChildrenNames = temp;
               }
-              Database xrefDB = new Database(false, true);
-              xrefDB.ReadDwgFile(MyXrefInformationObj.Path, FileOpenMode.OpenForReadAndAllShare, true, "");
-              MyXrefInformation[] childArray = null;
-              FindXrefGraphOtherThenDWG(doc, xrefDB, ref temp, ref childArray);
-              if (temp != null && temp.Length > 0)
+              using (Database xrefDB = new Database(false, true))
               {
-                MyXrefInformationObj.ChildrenNames = temp;
-              }
-              if (childArray != null && childArray.Length > 0)
-              {
-                if (XrefArray1 == null)
+                xrefDB.ReadDwgFile(MyXrefInformationObj.Path, FileOpenMode.OpenForReadAndAllShare, true, "");
+                MyXrefInformation[] childArray = null;
+                FindXrefGraphOtherThenDWG(doc, xrefDB, ref temp, ref childArray);
+                if (temp != null && temp.Length > 0)
                 {
-                  XrefArray1 = new MyXrefInformation[childArray.Length];
-                  childArray.CopyTo(XrefArray1, 0);
+                  MyXrefInformationObj.ChildrenNames = temp;
                 }
-                else
+                if (childArray != null && childArray.Length > 0)
                 {
-                  MyXrefInformation[] TempXrefArray = new MyXrefInformation[XrefArray1.Length];
-                  XrefArray1.CopyTo(TempXrefArray, 0);
-                  XrefArray1 = new MyXrefInformation[XrefArray1.Length + childArray.Length];
-                  TempXrefArray.CopyTo(XrefArray1, 0);
-                  childArray.CopyTo(XrefArray1, TempXrefArray.Length);
+                  if (XrefArray1 == null)
+                  {
+                    XrefArray1 = new MyXrefInformation[childArray.Length];
+                    childArray.CopyTo(XrefArray1, 0);
+                  }
+                  else
+                  {
+                    MyXrefInformation[] TempXrefArray = new MyXrefInformation[XrefArray1.Length];
+                    XrefArray1.CopyTo(TempXrefArray, 0);
+                    XrefArray1 = new MyXrefInformation[XrefArray1.Length + childArray.Length];
+                    TempXrefArray.CopyTo(XrefArray1, 0);
+                    childArray.CopyTo(XrefArray1, TempXrefArray.Length);
+                  }
                 }
               }
-              xrefDB.Dispose();
               XrefArray[k] = MyXrefInformationObj;
             }
           }

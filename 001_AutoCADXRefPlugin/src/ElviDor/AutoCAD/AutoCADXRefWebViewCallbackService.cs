@@ -55,7 +55,7 @@ namespace AutoCADXRefPlugin
             currentFileInfo = new CurrentFileInfo()
             {
               fileName = fileName,
-              fileSize = int.Parse(fileInfo.Length.ToString()),
+              fileSize = long.Parse(fileInfo.Length.ToString()),
               disableSecondoryFileToggle = false,
               hasExportUtility = false,
               filePath = fileFullPath

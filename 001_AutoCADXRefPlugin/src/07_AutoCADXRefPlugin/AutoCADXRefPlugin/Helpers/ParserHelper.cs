@@ -368,13 +368,13 @@ namespace ElviDor.Helpers
 
                     // Extract status name from the first element in the status array
                     var statusArray = item["customObjectComponents"]?["status"] as JArray;
-                    data.StatusName = statusArray?[0]?["statusName"]?.ToString() ?? string.Empty;
+                    data.StatusName = statusArray?.FirstOrDefault()?["statusName"]?.ToString() ?? string.Empty;
 
                     data.CustomObjectCodeNumber = item["customObjectCodeNum"]?.ToString() ?? string.Empty;
 
                     // Extract title from the title array
                     var titleArray = item["customObjectComponents"]?["title"] as JArray;
-                    data.Title = titleArray?[0]["title"].ToString() ?? string.Empty;
+                    data.Title = titleArray?.FirstOrDefault()?["title"]?.ToString() ?? string.Empty;
 
                     // Extract attributes for Element IDs
                     var attributesArray = item["customObjectComponents"]?["customAttributes"] as JArray;

@@ -77,7 +77,7 @@ namespace ElviDor.Helpers
         }
         public static string GetUspBasedOnSessionIDUrl()
         {
-            return AdoddleUrl + "/commonapi/user/getUspBasedOnSessionID";
+            return AdoddleUrl + "commonapi/user/getUspBasedOnSessionID";
         }
 
         public static string GetProjectPrivillageUrl(string dcId, string projectId)
