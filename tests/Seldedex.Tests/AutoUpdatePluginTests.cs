@@ -165,12 +165,15 @@ namespace Seldedex.Tests
         }
 
         [Fact]
-        public void Installer_DoesNotRunWhenAnsweredNo()
+        public void Installer_WhileRevitRuns_WaitsForIt_AndDoesNotRunWhenAnsweredNo()
         {
             string installer = ServeZippedInstaller("Seldedex_Revit_Plugin");
+            string revit = Path.Combine(home, "Revit");
+            File.Copy("/bin/sleep", revit);
+            System.Diagnostics.Process.Start(revit, "2");
             Func<string> dialogTitle = AnswerDialog("No");
 
-            RunUpdater(baseUrl + "download/public/document?uuid=revit");
+            Assert.Contains("Application is running. Waiting", RunUpdater(baseUrl + "download/public/document?uuid=revit"));
 
             Assert.Equal("Setup - Seldedex Revit Plugin", dialogTitle());
             Assert.True(File.Exists(installer));

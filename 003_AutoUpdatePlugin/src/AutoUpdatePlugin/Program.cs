@@ -342,6 +342,7 @@ namespace AutoUpdatePlugin
             catch (Exception ex)
             {
                 Console.WriteLine($"Error extracting ZIP file: {ex.Message}");
+                throw;
             }
         }
 
@@ -396,7 +397,6 @@ namespace AutoUpdatePlugin
             // Handle running application before installer execution
             if (IsApplicationRunning(pluginType))
             {
-                Process.Start(pathName);
                 Console.WriteLine("Application is running. Waiting up to 5 minutes for it to close...");
 
                 DateTime timeoutTime = DateTime.Now.AddMinutes(5);
