@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Principal;
 using Microsoft.Win32;
 using WixToolset.Mba.Core;
@@ -19,6 +20,8 @@ namespace PelvaDex
         private const string UninstallSubKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
         private const string Wow64UninstallSubKey = "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
         private const string PluginBundleFolder = "SeldedexAutoCADPlugin.bundle";
+        private const int TokenElevationType = 18;
+        private const int TokenElevationTypeLimited = 3;
 
         // AutoCAD's registry release of each supported year: HKLM\SOFTWARE\Autodesk\AutoCAD\<release>.
         private static readonly KeyValuePair<int, string>[] AutoCADReleases =
@@ -90,12 +93,20 @@ namespace PelvaDex
             return environment;
         }
 
-        /// <summary>Whether this user may install for all users (an administrator).</summary>
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool GetTokenInformation(IntPtr tokenHandle, int tokenInformationClass, out int tokenInformation, int tokenInformationLength, out int returnLength);
+
+        /// <summary>
+        /// Whether this user may install for all users (an administrator): elevated, or an administrator whose
+        /// UAC-filtered token (elevation type "limited") Burn elevates for the per-machine install.
+        /// </summary>
         public static bool CanInstallForAllUsers()
         {
             try
             {
-                return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+                WindowsIdentity identity = WindowsIdentity.GetCurrent();
+                return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator)
+                    || (GetTokenInformation(identity.Token, TokenElevationType, out int elevationType, sizeof(int), out int _) && elevationType == TokenElevationTypeLimited);
             }
             catch (Exception)
             {
