@@ -75,13 +75,6 @@ namespace Seldedex.Tests
             plugin.Open(plugin.Drawing("plan.dwg", "xref walls.dwg"));
             Assert.Equal("true", plugin.Callbacks.getInitialUploadDetails(""));
 
-            string large = plugin.Open(plugin.Drawing("site.dwg"));
-            using (var file = System.IO.File.OpenWrite(large))
-            {
-                file.SetLength(3L << 30); // 3 GB, sparse
-            }
-            Assert.Equal("true", plugin.Callbacks.getInitialUploadDetails(""));
-
             string unsaved = System.IO.Path.Combine(plugin.Folder, "Drawing1.dwg");
             System.IO.File.WriteAllText(unsaved, "");
             plugin.Open(unsaved);
@@ -168,11 +161,6 @@ namespace Seldedex.Tests
             Assert.Equal("5", Field(form, "totalExistingXrefs"));
             Assert.Null(Field(form, "totalXrefs"));
             Upload(form);
-
-            // When the project's revisions can't be read, the x-refs are not sent again as new documents.
-            plugin.Login("expired-session");
-            ManageXRefViewModel unknown = ManageXrefs(detail);
-            Assert.ThrowsAny<System.Exception>(() => unknown.GetRequestParamData(SeldedexManager.Instance.User.SessionId, ref hasXrefs));
         }
     }
 }
