@@ -55,7 +55,7 @@ namespace AutoCADXRefPlugin
             currentFileInfo = new CurrentFileInfo()
             {
               fileName = fileName,
-              fileSize = long.Parse(fileInfo.Length.ToString()),
+              fileSize = fileInfo.Length,
               disableSecondoryFileToggle = false,
               hasExportUtility = false,
               filePath = fileFullPath
