@@ -1,6 +1,8 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using ElviDor.Helpers;
+using ElviDor.Managers;
 using ElviDor.Models;
 using ElviDor.Services;
 using System;
@@ -36,9 +38,9 @@ namespace AutoCADXRefPlugin
 
     public override void OnLoginSuccess(string message)
     {
-      if (ElviDor.Helpers.ParserHelper.ParseLoginResponse(message, out ElviDor.Models.UserDetail user))
+      if (ParserHelper.ParseLoginResponse(message, out UserDetail user))
       {
-        ElviDor.Managers.SeldedexManager.Instance.User = user;
+        SeldedexManager.Instance.User = user;
       }
     }
 
@@ -99,14 +101,13 @@ namespace AutoCADXRefPlugin
         if (documentManager.MdiActiveDocument?.Name.CompareTo(previousFile) != 0)
           ActiveDocumentChanged?.Invoke(this, EventArgs.Empty);
       }
-      previousFile = Autodesk.AutoCAD.ApplicationServices.Core.Application
-        .DocumentManager.MdiActiveDocument?.Name ?? "";
+      previousFile = Application.DocumentManager.MdiActiveDocument?.Name ?? "";
     }
 
     private List<MyXrefInformation> FindxRefDetail(Document doc, Database db)
     {
       MyXrefInformation[] XrefArray;
-      MyXrefInformation[] XrefArray1;
+      MyXrefInformation[] NonDwgXrefArray;
       string[] temp;
       using (Transaction tr = db.TransactionManager.StartTransaction())
       {
@@ -115,7 +116,7 @@ namespace AutoCADXRefPlugin
         XrefGraph xg = db.GetHostDwgXrefGraph(true);
 
         XrefArray = new MyXrefInformation[xg.NumNodes];
-        XrefArray1 = new MyXrefInformation[1];
+        NonDwgXrefArray = new MyXrefInformation[1];
         MyXrefInformation MyXrefInformationObj = new MyXrefInformation();
         XrefGraphNode xRefNode = xg.GetXrefNode(0);
         MyXrefInformationObj.Name = xRefNode.Name;
@@ -144,7 +145,7 @@ namespace AutoCADXRefPlugin
           }
         }
         // Check raster images and DWF, DGN and PDF underlays
-        FindXrefGraphOtherThenDWG(doc, db, ref temp, ref XrefArray1);
+        FindXrefGraphOtherThenDWG(doc, db, ref temp, ref NonDwgXrefArray);
         MyXrefInformationObj.ChildrenNames = temp;
         XrefArray[0] = MyXrefInformationObj;
         ArrayList removeList = new ArrayList();
@@ -233,18 +234,18 @@ namespace AutoCADXRefPlugin
                 }
                 if (childArray != null && childArray.Length > 0)
                 {
-                  if (XrefArray1 == null)
+                  if (NonDwgXrefArray == null)
                   {
-                    XrefArray1 = new MyXrefInformation[childArray.Length];
-                    childArray.CopyTo(XrefArray1, 0);
+                    NonDwgXrefArray = new MyXrefInformation[childArray.Length];
+                    childArray.CopyTo(NonDwgXrefArray, 0);
                   }
                   else
                   {
-                    MyXrefInformation[] TempXrefArray = new MyXrefInformation[XrefArray1.Length];
-                    XrefArray1.CopyTo(TempXrefArray, 0);
-                    XrefArray1 = new MyXrefInformation[XrefArray1.Length + childArray.Length];
-                    TempXrefArray.CopyTo(XrefArray1, 0);
-                    childArray.CopyTo(XrefArray1, TempXrefArray.Length);
+                    MyXrefInformation[] TempXrefArray = new MyXrefInformation[NonDwgXrefArray.Length];
+                    NonDwgXrefArray.CopyTo(TempXrefArray, 0);
+                    NonDwgXrefArray = new MyXrefInformation[NonDwgXrefArray.Length + childArray.Length];
+                    TempXrefArray.CopyTo(NonDwgXrefArray, 0);
+                    childArray.CopyTo(NonDwgXrefArray, TempXrefArray.Length);
                   }
                 }
               }
@@ -252,13 +253,13 @@ namespace AutoCADXRefPlugin
             }
           }
         }
-        if (XrefArray1 != null && XrefArray1.Length > 0)
+        if (NonDwgXrefArray != null && NonDwgXrefArray.Length > 0)
         {
           MyXrefInformation[] TempXrefArray = new MyXrefInformation[XrefArray.Length];
           XrefArray.CopyTo(TempXrefArray, 0);
-          XrefArray = new MyXrefInformation[XrefArray.Length + XrefArray1.Length];
+          XrefArray = new MyXrefInformation[XrefArray.Length + NonDwgXrefArray.Length];
           TempXrefArray.CopyTo(XrefArray, 0);
-          XrefArray1.CopyTo(XrefArray, TempXrefArray.Length);
+          NonDwgXrefArray.CopyTo(XrefArray, TempXrefArray.Length);
         }
         if (removeList.Count > 0)
         {
@@ -367,7 +368,7 @@ namespace AutoCADXRefPlugin
         tempArray2 = new string[newArrayLength];
         for (i = 0; i < arrayLength; i++)
         {
-          tempArray2.SetValue((object)tempArray[i], i);
+          tempArray2.SetValue(tempArray[i], i);
         }
         for (i = 0; i < refList.Count; i++)
         {
@@ -375,7 +376,7 @@ namespace AutoCADXRefPlugin
           string[] tempNameArr = tempName.Split('\\');
           if (tempNameArr.Length > 1)
           {
-            tempName = tempNameArr[tempNameArr.Length - 1].ToString();
+            tempName = tempNameArr[tempNameArr.Length - 1];
           }
           tempArray2.SetValue(tempName, arrayLength + i);
           childArray[i] = new MyXrefInformation();

@@ -119,13 +119,11 @@ namespace AutoCADXRefPlugin
         /// </summary>
         private void SetSystemVariableEventHandlers()
         {
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanged -= OnApplicationSystemVariableChanged;
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanged += OnApplicationSystemVariableChanged;
+            Application.SystemVariableChanged -= OnApplicationSystemVariableChanged;
+            Application.SystemVariableChanged += OnApplicationSystemVariableChanged;
 
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanging -=
-                    OnApplicationSystemVariableChanging;
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanging +=
-                OnApplicationSystemVariableChanging;
+            Application.SystemVariableChanging -= OnApplicationSystemVariableChanging;
+            Application.SystemVariableChanging += OnApplicationSystemVariableChanging;
         }
 
         /// <summary>

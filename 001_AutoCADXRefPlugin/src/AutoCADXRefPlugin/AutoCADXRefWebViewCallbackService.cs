@@ -25,7 +25,7 @@ namespace AutoCADXRefPlugin
     public AutoCADXRefWebViewCallbackService(IFeatureService featureHandler, ISeldedexAPIService apiService)
       : base(featureHandler, apiService)
     {
-      _featureHandler = (AutoCADXRefFeatureService)featureHandler;
+      _featureHandler = featureHandler;
       _apiService = apiService;
       _featureHandler.ActiveDocumentChanged -= OnActiveDocumentChanged;
       _featureHandler.ActiveDocumentChanged += OnActiveDocumentChanged;
@@ -34,7 +34,7 @@ namespace AutoCADXRefPlugin
 
     private void OnActiveDocumentChanged(object sender, EventArgs e)
     {
-      if (ElviDor.Managers.SeldedexManager.Instance.User?.SessionId != null)
+      if (SeldedexManager.Instance.User?.SessionId != null)
         WebViewModel.Reload();
     }
 
@@ -51,7 +51,6 @@ namespace AutoCADXRefPlugin
           {
             fileName = Path.GetFileName(fileFullPath);
             FileInfo fileInfo = new FileInfo(fileFullPath);
-            var temp = fileInfo.Length;
             currentFileInfo = new CurrentFileInfo()
             {
               fileName = fileName,

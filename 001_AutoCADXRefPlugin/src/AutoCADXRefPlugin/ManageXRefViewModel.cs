@@ -15,7 +15,6 @@ namespace AutoCADXRefPlugin
 {
     public class ManageXRefViewModel : BaseViewModel
     {
-        private readonly MyXrefInformation xRefDataItem;
         private readonly ISeldedexAPIService _seldedexAPIManger;
         private readonly IWebViewCallbackService _webViewCallbackService;
 
@@ -133,14 +132,13 @@ namespace AutoCADXRefPlugin
             mainFileData = myXrefInformation.Where(item => item.DrawingPath == item.Path).First();
             Task.Run(async () =>
             {
-                var projectPrevTask = GetProjectPrivilages(projectId);
-                var xRefRevisionTask = await GetXRefRevisionData(projectId, folderId, GetXRefNames(myXrefInformation));
-                xRefRevisionList = xRefRevisionTask;
+                var projectPrivilagesTask = GetProjectPrivilages(projectId);
+                xRefRevisionList = await GetXRefRevisionData(projectId, folderId, GetXRefNames(myXrefInformation));
 
-                var privillages = projectPrevTask.Result;
-                BeginInvoke(new Action(() =>
+                var privillages = projectPrivilagesTask.Result;
+                BeginInvoke(() =>
                 {
-                    HasXrefUploadPrivilege = privillages.Contains(Convert.ToInt32(ElviDor.Helpers.EProjectPrivillage.CanPublishxRefs));
+                    HasXrefUploadPrivilege = privillages.Contains(Convert.ToInt32(EProjectPrivillage.CanPublishxRefs));
 
                     XRefDataList.Clear();
                     foreach (var item in myXrefInformation)
@@ -158,7 +156,7 @@ namespace AutoCADXRefPlugin
                     UpdateSelectAll();
                     UpdateTableData();
                     IsLoading = false;
-                }));
+                });
             });
         }
 
@@ -215,8 +213,6 @@ namespace AutoCADXRefPlugin
 
         public void UpdateSelectAll()
         {
-            XRefDataList.All(item => item.IsChecked = SelectAll);
-
             foreach (var item in XRefDataList)
             {
                 item.IsChecked = SelectAll;
@@ -299,10 +295,10 @@ namespace AutoCADXRefPlugin
                 }
                 else
                 {
-                    var prestXRef = finalRefRevisionList.First();
+                    var latestXRefRevision = finalRefRevisionList.First();
                     multipartFormData.Add(new MultipartFormData("xRefFilename" + xrefExistFileCount, selItem.FileName, false));
-                    multipartFormData.Add(new MultipartFormData("xRefDocId" + xrefExistFileCount, prestXRef.DocumentID.DeHashed(), false));
-                    multipartFormData.Add(new MultipartFormData("xRefRevId" + xrefExistFileCount, prestXRef.RevisionID.DeHashed(), false));
+                    multipartFormData.Add(new MultipartFormData("xRefDocId" + xrefExistFileCount, latestXRefRevision.DocumentID.DeHashed(), false));
+                    multipartFormData.Add(new MultipartFormData("xRefRevId" + xrefExistFileCount, latestXRefRevision.RevisionID.DeHashed(), false));
                     multipartFormData.Add(new MultipartFormData("mainParentofXref" + xrefExistFileCount, selItem.ParentFile, false));
                     if (selItem.ParentFile == selItem.ImmParentFileName)
                     {
@@ -310,7 +306,7 @@ namespace AutoCADXRefPlugin
                     }
                     else
                     {
-                        multipartFormData.Add(new MultipartFormData("xRefParentAndImmParent" + xrefExistFileCount, selItem.ParentFile + "#" + prestXRef.ImmParentRevId.DeHashed() + "|", false));
+                        multipartFormData.Add(new MultipartFormData("xRefParentAndImmParent" + xrefExistFileCount, selItem.ParentFile + "#" + latestXRefRevision.ImmParentRevId.DeHashed() + "|", false));
                     }
                     existCount++;
                 }

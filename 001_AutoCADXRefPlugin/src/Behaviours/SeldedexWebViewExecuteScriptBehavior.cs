@@ -33,7 +33,7 @@ namespace ElviDor.Behaviours
                 }
                 catch (Exception ex)
                 {
-                    System.Console.WriteLine("Error executing script: " + ex.Message);
+                    Console.WriteLine("Error executing script: " + ex.Message);
                 }
             }
         }

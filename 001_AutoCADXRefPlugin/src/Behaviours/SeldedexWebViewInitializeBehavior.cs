@@ -27,7 +27,7 @@ namespace ElviDor.Behaviours
                     DependencyProperty.Register(nameof(OnWebViewDomContent), typeof(ICommand), typeof(SeldedexWebViewInitializeBehavior),
                                                 new PropertyMetadata(null));
 
-        public static readonly DependencyProperty OnViewPageModelProperty =
+        public static readonly DependencyProperty ViewPageModelProperty =
                     DependencyProperty.Register(nameof(ViewPageModel), typeof(SeldedexWebViewPageModel), typeof(SeldedexWebViewInitializeBehavior),
                                                 new PropertyMetadata(null, OnInitialize));
 
@@ -51,8 +51,8 @@ namespace ElviDor.Behaviours
 
         public SeldedexWebViewPageModel ViewPageModel
         {
-            get => (SeldedexWebViewPageModel)GetValue(OnViewPageModelProperty);
-            set => SetValue(OnViewPageModelProperty, value);
+            get => (SeldedexWebViewPageModel)GetValue(ViewPageModelProperty);
+            set => SetValue(ViewPageModelProperty, value);
         }
         #endregion
 

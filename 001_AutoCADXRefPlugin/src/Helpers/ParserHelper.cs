@@ -105,8 +105,8 @@ namespace ElviDor.Helpers
                 if (jsonObj != null)
                 {
                     string privillage = jsonObj.SelectToken("privileges").ToString();
-                    privillages = privillage.Split(',').ToList()
-                        .Where(str => !string.IsNullOrEmpty(str)).ToList()
+                    privillages = privillage.Split(',')
+                        .Where(str => !string.IsNullOrEmpty(str))
                         .Select(int.Parse).ToList();
                     return true;
                 }
@@ -242,7 +242,7 @@ namespace ElviDor.Helpers
                     var data = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(response);
                     if (data != null && data.Count() > 0)
                     {
-                        uploadStatus = data[0]["uploadStatus"].ToLower() == "success" ? true : false;
+                        uploadStatus = data[0]["uploadStatus"].ToLower() == "success";
                         return true;
                     }
                 }

@@ -47,8 +47,7 @@ namespace ElviDor.Services
             this.URL = url;
             this.Cookie = cookie;
             this.ContentType = contentType;
-            var response = await ExecuteAsync();
-            return response;
+            return await ExecuteAsync();
         }
 
         public async Task<NetworkResponse> PostAsync(string url, string cookie, string contentType, string paramData = null, bool isBinaryResponse = false)
@@ -59,8 +58,7 @@ namespace ElviDor.Services
             this.Cookie = cookie;
             this.ContentType = contentType;
             this.Data = paramData;
-            var response = await ExecuteAsync();
-            return response;
+            return await ExecuteAsync();
         }
 
         public async Task<NetworkResponse> PostMultipartAsync(string url, string cookie, Dictionary<string, string> headers, List<MultipartFormData> multipartData, bool isBinaryResponse = false)
@@ -75,8 +73,7 @@ namespace ElviDor.Services
             {
                 this.MultipartData = multipartData;
             }
-            var response = await ExecuteAsync();
-            return response;
+            return await ExecuteAsync();
         }
         #endregion
 
@@ -135,7 +132,7 @@ namespace ElviDor.Services
 
             if (!string.IsNullOrEmpty(this.Cookie))
             {
-                var cookieContainer = new System.Net.CookieContainer();
+                var cookieContainer = new CookieContainer();
                 if (string.IsNullOrEmpty(CookieName))
                 {
                     CookieName = "ASessionID";

@@ -6,13 +6,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using ElviDor.Managers;
-using System.Xml.Serialization;
 
 namespace ElviDor.Utility
 {
@@ -21,8 +19,7 @@ namespace ElviDor.Utility
 
         public static string GetAssemblyLocation()
         {
-            System.Reflection.Assembly pluginAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            return pluginAssembly.Location;
+            return Assembly.GetExecutingAssembly().Location;
         }
 
         public static Version GetInstalledPluginVersion()
@@ -39,10 +36,8 @@ namespace ElviDor.Utility
 
         public static BitmapImage GetImage(string resourceName)
         {
-            Uri uri1 = new Uri(GetAssemblyLocation());
-            BitmapImage myBitmapImage = new BitmapImage(new Uri(Path.GetDirectoryName(uri1.LocalPath.ToString()) + @"\" + resourceName));
-
-            return myBitmapImage;
+            Uri assemblyUri = new Uri(GetAssemblyLocation());
+            return new BitmapImage(new Uri(Path.GetDirectoryName(assemblyUri.LocalPath) + @"\" + resourceName));
         }
 
         public static void RemoveDirectory(string strDirectoryPath)
@@ -89,14 +84,14 @@ namespace ElviDor.Utility
                         checksum = sb.ToString();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
                 File.Delete(destinationPath);
             }
 
-            catch (Exception ex)
+            catch (Exception)
             {
                 return string.Empty;
             }
@@ -106,8 +101,7 @@ namespace ElviDor.Utility
         public static HashAlgorithm GetHashAlgorithm()
         {
             // Create an instance of the hash algorithm (e.g., MD5, SHA-256)
-            HashAlgorithm hashAlgorithm1 = MD5.Create();
-            return hashAlgorithm1;
+            return MD5.Create();
         }
 
         public static string GetJSScriptData(string functionName, string jsonData)
@@ -145,9 +139,9 @@ namespace ElviDor.Utility
             string pathString = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             pathString = pathString + "\\aDrive";
 
-            if (!System.IO.Directory.Exists(pathString))
+            if (!Directory.Exists(pathString))
             {
-                System.IO.Directory.CreateDirectory(pathString);
+                Directory.CreateDirectory(pathString);
             }
 
             return pathString;
@@ -211,9 +205,9 @@ namespace ElviDor.Utility
 
         public static void ShowErrorMessage(string labelMessage)
         {
-            SeldedexCommonViewModel bViewModel = new SeldedexCommonViewModel(false) { Description = labelMessage, OkBtnTitle = "OK", Title = "Seldedex" };
-            SeldedexCommonWindow bView = new SeldedexCommonWindow(bViewModel);
-            bView.ShowDialog();
+            SeldedexCommonViewModel viewModel = new SeldedexCommonViewModel(false) { Description = labelMessage, OkBtnTitle = "OK", Title = "Seldedex" };
+            SeldedexCommonWindow view = new SeldedexCommonWindow(viewModel);
+            view.ShowDialog();
         }
 
         public static string GetColorValue(int value)
@@ -231,7 +225,7 @@ namespace ElviDor.Utility
                     File.Delete(filePath);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlTypes;
 using System.IO;
 using System.IO.Compression;
-using System.Runtime.Versioning;
 
 namespace ElviDor.Utility
 {
@@ -49,7 +47,7 @@ namespace ElviDor.Utility
                         {
                             archive.CreateEntryFromFile(filePath, Path.GetFileName(filePath));
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                             //If Share violation arises.
                             string destinationPath = Path.Combine(Utils.GetUserTempFolderPath(), Path.GetFileName(filePath));
@@ -79,7 +77,7 @@ namespace ElviDor.Utility
 
         private static void AddFileToZip(ZipArchive zipArchive, string relativePath, string filePath)
         {
-            using (Stream fileStreamInZip = zipArchive.CreateEntry(relativePath, System.IO.Compression.CompressionLevel.Fastest).Open())
+            using (Stream fileStreamInZip = zipArchive.CreateEntry(relativePath, CompressionLevel.Fastest).Open())
             {
                 try
                 {
@@ -88,7 +86,7 @@ namespace ElviDor.Utility
                         fileStream.CopyTo(fileStreamInZip);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     //If Share violation arises.
                     string destinationPath = Path.Combine(Utils.GetUserTempFolderPath(), Path.GetFileName(filePath));
