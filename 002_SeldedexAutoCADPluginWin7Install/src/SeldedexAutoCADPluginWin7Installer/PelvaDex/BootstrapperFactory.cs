@@ -1,4 +1,3 @@
-using System.Windows.Controls;
 using WixToolset.Mba.Core;
 
 [assembly: BootstrapperApplicationFactory(typeof(PelvaDex.BootstrapperFactory))]

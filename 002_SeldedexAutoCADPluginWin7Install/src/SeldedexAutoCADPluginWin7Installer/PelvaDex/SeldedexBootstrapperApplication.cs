@@ -167,7 +167,7 @@ namespace PelvaDex
 
         private void PrepareExistingInstallationsAsync()
         {
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _)
+            ThreadPool.QueueUserWorkItem(delegate(object _)
             {
                 if (!this.PrepareExistingInstallations())
                 {
@@ -308,7 +308,7 @@ namespace PelvaDex
 
                         this.window.ShowUninstallProgressPage("Preparing to uninstall...");
                         this.ShowWindowIfNeeded();
-                        System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _)
+                        ThreadPool.QueueUserWorkItem(delegate(object _)
                         {
                             if (!this.CleanupRelatedInstallationsBeforeUninstall())
                             {
@@ -714,7 +714,7 @@ namespace PelvaDex
             {
                 this.burnEngine.Log(LogLevel.Standard, "Seldedex AutoCAD Plugin: could not inspect user registry for " + description + ". " + ex.Message);
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 this.burnEngine.Log(LogLevel.Standard, "Seldedex AutoCAD Plugin: could not inspect user registry for " + description + ". " + ex.Message);
             }
@@ -731,7 +731,7 @@ namespace PelvaDex
             {
                 this.burnEngine.Log(LogLevel.Standard, "Seldedex AutoCAD Plugin: could not remove " + description + ". " + ex.Message);
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 this.burnEngine.Log(LogLevel.Standard, "Seldedex AutoCAD Plugin: could not remove " + description + ". " + ex.Message);
             }
@@ -765,7 +765,7 @@ namespace PelvaDex
             {
                 this.burnEngine.Log(LogLevel.Standard, "Seldedex AutoCAD Plugin: could not remove related bundle cache. " + ex.Message);
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 this.burnEngine.Log(LogLevel.Standard, "Seldedex AutoCAD Plugin: could not remove related bundle cache. " + ex.Message);
             }
