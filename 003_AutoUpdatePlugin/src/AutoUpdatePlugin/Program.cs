@@ -113,7 +113,7 @@ namespace AutoUpdatePlugin
             try
             {
                 // Report initial progress
-                ((IProgress<int>)progress).Report(0);
+                progress.Report(0);
 
                 // Download the file with progress reporting
                 string finalFilePath = await DownloadFileWithHttpClientAsync(fileUrl, tempFilePath, downloadsFolder, progress);
